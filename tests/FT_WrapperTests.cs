@@ -135,4 +135,18 @@ public class FT_WrapperTests
         Assert.Equal("SCAN0002", FT_Wrapper.GetDeviceSerialNumber(1));
         FT_Wrapper.CloseDevice(handle);
     }
+
+    /// <summary>
+    /// Job 7: a window is registered for device changes and unregistered once; window 0 is refused.
+    /// </summary>
+    [Fact]
+    public void RegistersWindowForDeviceChanges()
+    {
+        var notification = FT_Wrapper.RegisterFTDIEvent(0x1234);
+
+        Assert.NotEqual(0, notification);
+        Assert.True(FT_Wrapper.UnregisterFTDIEvent(notification));
+        Assert.False(FT_Wrapper.UnregisterFTDIEvent(notification));
+        Assert.Equal(0, FT_Wrapper.RegisterFTDIEvent(0));
+    }
 }
