@@ -181,15 +181,16 @@ int FT_Open(DWORD devIdx, void **handle)
 
 int FT_OpenEx(void *arg, DWORD flags, void **handle)
 {
+    if (flags != FT_OPEN_BY_SERIAL_NUMBER && flags != FT_OPEN_BY_LOCATION)
+        return FT_INVALID_PARAMETER;
     if (!loaded)
         load_devices();
     for (int i = 0; i < device_count; i++) {
-        if ((flags == FT_OPEN_BY_SERIAL_NUMBER && strcmp(arg, devices[i].serial) == 0)
-            || (flags == FT_OPEN_BY_LOCATION && (DWORD)(uintptr_t)arg == devices[i].location))
+        if (flags == FT_OPEN_BY_SERIAL_NUMBER ? strcmp(arg, devices[i].serial) == 0
+                                              : (DWORD)(uintptr_t)arg == devices[i].location)
             return open_device(&devices[i], handle);
     }
-    return flags == FT_OPEN_BY_SERIAL_NUMBER || flags == FT_OPEN_BY_LOCATION
-        ? FT_DEVICE_NOT_FOUND : FT_INVALID_PARAMETER;
+    return FT_DEVICE_NOT_FOUND;
 }
 
 int FT_Close(void *handle)
