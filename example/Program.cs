@@ -29,7 +29,7 @@ internal static class Program
                 $" open: {(info.Flags & 1) != 0} high speed: {(info.Flags & 2) != 0}");
         }
 
-        var serialNumber = FT_Wrapper.GetDeviceInfoDetails(0).SerialNumber;
+        var serialNumber = FT_Wrapper.GetDeviceSerialNumber(0);
         var pHandle = FT_Wrapper.OpenDevice(serialNumber);
         Console.WriteLine($"Opened {serialNumber}, driver version: {FT_Wrapper.GetDriverVersion(pHandle)}");
         FT_Wrapper.SetTimeouts(pHandle, 500, 500);

@@ -181,14 +181,14 @@ int FT_Open(DWORD devIdx, void **handle)
 
 int FT_OpenEx(void *arg, DWORD flags, void **handle)
 {
+    struct device *dev;
+
     if (flags != FT_OPEN_BY_SERIAL_NUMBER && flags != FT_OPEN_BY_LOCATION)
         return FT_INVALID_PARAMETER;
-    if (!loaded)
-        load_devices();
-    for (int i = 0; i < device_count; i++) {
-        if (flags == FT_OPEN_BY_SERIAL_NUMBER ? strcmp(arg, devices[i].serial) == 0
-                                              : (DWORD)(uintptr_t)arg == devices[i].location)
-            return open_device(&devices[i], handle);
+    for (DWORD i = 0; (dev = by_index(i)); i++) {
+        if (flags == FT_OPEN_BY_SERIAL_NUMBER ? strcmp(arg, dev->serial) == 0
+                                              : (DWORD)(uintptr_t)arg == dev->location)
+            return open_device(dev, handle);
     }
     return FT_DEVICE_NOT_FOUND;
 }
