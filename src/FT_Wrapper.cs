@@ -409,13 +409,13 @@ public static class FT_Wrapper
         {
             throw new InvalidOperationException($"Error ocurred retrieving driver version from device. '{status}'");
         }
-        // The version is packed one byte per field: for example 0x00021204 gives major 2, minor
-        // 18, build 4.
+        // The version is packed one binary-coded decimal byte per field: for example 0x00021204
+        // gives major 2, minor 12, build 04.
         int build = (driverVersion & 0xFF);
         int minor = (driverVersion & 0xFF00) >> 8;
         int major = (driverVersion & 0xFF0000) >> 16;
 
-        return $"{major}.{minor}.{build}";
+        return $"{major:X}.{minor:X2}.{build:X2}";
     }
 
     /// <summary>
@@ -435,12 +435,12 @@ public static class FT_Wrapper
         {
             throw new InvalidOperationException($"Error ocurred retrieving library version from dll. '{status}'");
         }
-        // Same packing as the driver version: for example 0x00030216 gives 3.2.22.
+        // Same packing as the driver version: for example 0x00030216 gives 3.02.16.
         int build = (driverVersion & 0xFF);
         int minor = (driverVersion & 0xFF00) >> 8;
         int major = (driverVersion & 0xFF0000) >> 16;
 
-        return $"{major}.{minor}.{build}";
+        return $"{major:X}.{minor:X2}.{build:X2}";
     }
 
     /// <summary>

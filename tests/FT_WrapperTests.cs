@@ -111,8 +111,8 @@ public class FT_WrapperTests
         PlugDevices("VER00001;Loopback A;5;0x1121;0x04036001");
         var handle = FT_Wrapper.OpenDeviceIndex(0);
 
-        Assert.Equal("3.2.22", FT_Wrapper.GetLibraryVersion());
-        Assert.Equal("2.18.4", FT_Wrapper.GetDriverVersion(handle));
+        Assert.Equal("3.02.16", FT_Wrapper.GetLibraryVersion());
+        Assert.Equal("2.12.04", FT_Wrapper.GetDriverVersion(handle));
         FT_Wrapper.CloseDevice(handle);
     }
 
