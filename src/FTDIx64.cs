@@ -30,7 +30,8 @@ internal enum FT_Status
     EEPROMNotPresent            = 14,
     EEPROMNotProgrammed         = 15,
     InvalidArgs                 = 16,
-    OtherError                  = 17
+    NotSupported                = 17,
+    OtherError                  = 18
 }
 
 /// <summary>
