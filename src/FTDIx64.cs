@@ -285,13 +285,13 @@ internal static class FTDIx64
         ref int driverVersion);
 
     /// <summary>
-    /// Retrieves the driver version.
+    /// Retrieves the library version.
     /// </summary>
-    /// <param name="driverVersion">Int reference, will be mashalled to device driver version (Buid, Minor, Major on H, M, L)</param>
+    /// <param name="libraryVersion">Int reference, will be mashalled to the library version (Buid, Minor, Major on H, M, L)</param>
     /// <returns>FT_Status</returns>
     [DllImport(FTDIx64.ModuleName)]
     internal static extern FT_Status FT_GetLibraryVersion(
-        ref int driverVersion);
+        ref int libraryVersion);
 
     /// <summary>
     /// Clears the device buffers, will obviously clear any data it holds.

@@ -425,20 +425,20 @@ public static class FT_Wrapper
     public static string GetLibraryVersion()
     {
         FT_Status status;
-        int driverVersion = 0;
+        int libraryVersion = 0;
         // Multi-threaded protection to protect the driver
         lock (Lock)
         {
-            status = FTDIx64.FT_GetLibraryVersion(ref driverVersion);
+            status = FTDIx64.FT_GetLibraryVersion(ref libraryVersion);
         }
         if (status != FT_Status.OK)
         {
             throw new InvalidOperationException($"Error ocurred retrieving library version from dll. '{status}'");
         }
         // Same packing as the driver version: for example 0x00030216 gives 3.02.16.
-        int build = (driverVersion & 0xFF);
-        int minor = (driverVersion & 0xFF00) >> 8;
-        int major = (driverVersion & 0xFF0000) >> 16;
+        int build = (libraryVersion & 0xFF);
+        int minor = (libraryVersion & 0xFF00) >> 8;
+        int major = (libraryVersion & 0xFF0000) >> 16;
 
         return $"{major:X}.{minor:X2}.{build:X2}";
     }
