@@ -162,7 +162,7 @@ internal static class FTDIx64
     /// <param name="deviceType">[out] FT_Device</param>
     /// <param name="id">[out] VideoPID combiation, i.e. '0x04036001'</param>
     /// <param name="locId">[out] Physical Location ID (0x01120000 is at the PCI location)</param>
-    /// <param name="serailNumber">[out] Char Pointer to the Serial number of the device. Buffer size requirement: 16bytes</param>
+    /// <param name="serialNumber">[out] Char Pointer to the Serial number of the device. Buffer size requirement: 16bytes</param>
     /// <param name="description">[out] Char Pointer to the human readable serial number describing the device. Buffer size requirement: 64 bytes</param>
     /// <param name="pHandle">[out] FT_HANDLE, Pointer to a buffer to handle.</param>
     /// <returns>FT_Status</returns>
@@ -173,7 +173,7 @@ internal static class FTDIx64
         ref FT_DeviceType deviceType,
         ref uint id,
         ref uint locId,
-        byte[] serailNumber,
+        byte[] serialNumber,
         byte[] description,
         ref IntPtr pHandle);
 
