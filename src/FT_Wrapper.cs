@@ -493,7 +493,7 @@ public static class FT_Wrapper
         // dbcc_size must hold the marshalled size of the structure, or the registration is
         // rejected.
         data.dbcc_size = Marshal.SizeOf(data);
-        data.dbcc_devicetype = (int)NativeMethods.DBT_DEVTYPE_DEVICEINTERFACE;
+        data.dbcc_devicetype = NativeMethods.DBT_DEVTYPE_DEVICEINTERFACE;
         data.dbcc_classguid = NativeMethods.FTDI_D2XX_DeviceGuid;
         data.dbcc_name = string.Empty;
 
@@ -504,14 +504,14 @@ public static class FT_Wrapper
 
         // A zero return means the registration failed; callers should check it before
         // unregistering.
-        nint hAssist = NativeMethods.RegisterDeviceNotification(pWindowHandle, dataPtr, (int)(NativeMethods.DEVICE_NOTIFY_WINDOW_HANDLE));
+        nint notificationHandle = NativeMethods.RegisterDeviceNotification(pWindowHandle, dataPtr, NativeMethods.DEVICE_NOTIFY_WINDOW_HANDLE);
 
         Marshal.PtrToStructure(dataPtr, data);
         // The unmanaged copy can be freed right after the call because registration does not keep
         // the pointer.
         Marshal.FreeHGlobal(dataPtr);
 
-        return hAssist;
+        return notificationHandle;
     }
 
     /// <summary>
@@ -521,9 +521,7 @@ public static class FT_Wrapper
     /// <returns></returns>
     public static bool UnregisterFTDIEvent(nint pWindowHandle)
     {
-        bool success;
         // Pass the value returned by RegisterFTDIEvent here, not the window handle itself.
-        success = NativeMethods.UnregisterDeviceNotification(pWindowHandle);
-        return success;
+        return NativeMethods.UnregisterDeviceNotification(pWindowHandle);
     }
 }
