@@ -295,12 +295,12 @@ public static class FT_Wrapper
         FT_Status status;
         // The buffer is allocated at the full requested size, so a bytesToRead of zero makes an
         // empty read.
-        byte[] tmpBuf = new byte[bytesToRead];
+        byte[] buffer = new byte[bytesToRead];
         int bytesRead = 0;
         // Multi-threaded protection to protect the driver
         lock (Lock)
         {
-            status = FTDIx64.FT_Read(pHandle, tmpBuf, tmpBuf.Length, ref bytesRead);
+            status = FTDIx64.FT_Read(pHandle, buffer, buffer.Length, ref bytesRead);
         }
         if (status != FT_Status.OK)
         {
@@ -308,16 +308,11 @@ public static class FT_Wrapper
         }
         // An OK status with a short count means the read timeout expired; whatever was read is
         // discarded and a TimeoutException is thrown.
-        if (bytesRead != tmpBuf.Length)
+        if (bytesRead != buffer.Length)
         {
             throw new TimeoutException("Timed out waiting for FTDI Read");
         }
-        // Only reached when bytesRead equals the requested length, so this copy has the same
-        // contents as tmpBuf.
-        var toReturn = new byte[bytesRead];
-        Array.Copy(tmpBuf, toReturn, bytesRead);
-
-        return toReturn;
+        return buffer;
     }
 
     /// <summary>
