@@ -71,7 +71,7 @@ internal enum FT_ListDevice : uint
 }
 
 /// <summary>
-/// Passed to the FlushbBuffer, clearables the TX, RX or both.
+/// Passed to FlushBuffers, clears the TX, RX or both.
 /// </summary>
 [Flags]
 public enum FT_PurgeBufferFlags

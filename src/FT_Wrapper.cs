@@ -479,7 +479,7 @@ public static class FT_Wrapper
     /// Registers the device for change notifications.
     /// </summary>
     /// <param name="pWindowHandle">Pointer to a windows form.</param>
-    /// <returns>RegisterFTDIEvent, pass to unregister</returns>
+    /// <returns>Notification handle, zero on failure; pass it to UnregisterFTDIEvent.</returns>
     public static nint RegisterFTDIEvent(nint pWindowHandle)
     {
         // The filter selects device-interface notifications for the D2XX interface class, so the
@@ -512,8 +512,8 @@ public static class FT_Wrapper
     /// <summary>
     /// Unregisters a previously registered device.
     /// </summary>
-    /// <param name="pWindowHandle">Pointer to the Windows forms.</param>
-    /// <returns></returns>
+    /// <param name="pWindowHandle">Notification handle returned by RegisterFTDIEvent.</param>
+    /// <returns>True if the registration was closed.</returns>
     public static bool UnregisterFTDIEvent(nint pWindowHandle)
     {
         // Pass the value returned by RegisterFTDIEvent here, not the window handle itself.
