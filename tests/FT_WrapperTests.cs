@@ -6,8 +6,8 @@ using Xunit;
 namespace IDEA.Comm.Usb.FTDI.FTD2XX.Tests;
 
 /// <summary>
-/// The jobs of FT_Wrapper, run against the stand-ins of stubs/. Each test lists devices of its
-/// own, so the devices of the tests before it are unplugged.
+/// The public calls of FT_Wrapper, run against the stand-ins of stubs/. Each test lists devices
+/// of its own, so the devices of the tests before it are unplugged.
 /// </summary>
 public class FT_WrapperTests
 {
@@ -22,7 +22,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 1: the count and details match the device file, with Opened and the handle once open.
+    /// The count and details match the device file, with Opened and the handle once open.
     /// </summary>
     [Fact]
     public void ListsDevicesAndTheirDetails()
@@ -43,7 +43,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 2: description, serial number and location by index; an index past the list throws.
+    /// Description, serial number and location by index; an index past the list throws.
     /// </summary>
     [Fact]
     public void AsksOneDeviceByIndex()
@@ -58,7 +58,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 3: open by index, location and serial number, then close; the error paths of each.
+    /// Open by index, location and serial number, then close; the error paths of each.
     /// </summary>
     [Fact]
     public void OpensAndClosesDevices()
@@ -79,7 +79,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 4: what is written is read back; a short read times out, a flush empties the queue and
+    /// What is written is read back; a short read times out, a flush empties the queue and
     /// a write past the queue's room fails.
     /// </summary>
     [Fact]
@@ -103,7 +103,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 5: the stand-in's library and driver versions, unpacked as major.minor.build.
+    /// The stand-in's library and driver versions, unpacked as major.minor.build.
     /// </summary>
     [Fact]
     public void ReadsLibraryAndDriverVersions()
@@ -117,7 +117,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 6: a reset empties the queue; a device added to the file is seen after a rescan, and
+    /// A reset empties the queue; a device added to the file is seen after a rescan, and
     /// the open device keeps its handle.
     /// </summary>
     [Fact]
@@ -137,7 +137,7 @@ public class FT_WrapperTests
     }
 
     /// <summary>
-    /// Job 7: a window is registered for device changes and unregistered once; window 0 is refused.
+    /// A window is registered for device changes and unregistered once; window 0 is refused.
     /// </summary>
     [Fact]
     public void RegistersWindowForDeviceChanges()
